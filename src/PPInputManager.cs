@@ -557,3 +557,27 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 		}
 	}
 }
+
+public enum PPInputMode
+{
+	Unknown,
+	Touch,
+	MouseAndKeyboard
+}
+
+public enum PPInputLayerMode
+{
+	CancelAll
+}
+
+public delegate void PPInputManagerModeChangedDelegate(PPInputManager manager, PPInputMode oldMode, PPInputMode newMode);
+public delegate void PPInputManagerHardwareChangedDelegate(PPInputManager manager, System.Guid oldGuid, System.Guid newGuid);
+public delegate void PPInputManagerStateChangeLayers(PPInputManager manager);
+
+/// <summary>
+/// A game's own input source, which the manager syncs once a frame after touches and cancels.
+/// </summary>
+public interface IPPInputPlugin
+{
+	void Sync(PPInputManager manager);
+}

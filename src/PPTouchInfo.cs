@@ -184,3 +184,12 @@ internal class PPTouchData
 	
 	private static readonly Stack<PPTouchData> touchDataPool = new Stack<PPTouchData>();
 }
+
+public enum PPTouchState
+{
+	Began,
+	Moved,
+	Stationary,
+	Ended,
+	Canceled
+}
