@@ -534,10 +534,10 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 		
 		f = b.ZIndex - a.ZIndex;
 		if (f < -Mathf.Epsilon)
-			return -1;
+			return 1;
 		
 		if (f > Mathf.Epsilon)
-			return 1;
+			return -1;
 		
 		return 0;
 	}

@@ -44,7 +44,7 @@ public class PPTouchInfo
 			return null;
 
 		PPTouchInfo instance = Init(this);
-		instance.Data.Exclusive = this;
+		instance.Data.Exclusive = instance;
 		return instance;
 	}
 

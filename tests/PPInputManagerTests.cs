@@ -87,18 +87,21 @@ public class PPInputManagerTests : IDisposable
 		Camera frontCamera = new GameObject("Front").AddComponent<Camera>();
 		frontCamera.depth = 1f;
 		PPInputLayer front = manager.CreateLayer(0f, frontCamera);
-		PPInputLayer back = manager.CreateLayer(2000f);
-		Assert.Equal(new[] { manager.groundLayer, back, front }, manager.layers);
+		PPInputLayer high = manager.CreateLayer(20f);
+		PPInputLayer low = manager.CreateLayer(10f);
+		Assert.Equal(new[] { manager.groundLayer, low, high, front }, manager.layers);
 
 		front.AreaCheckDelegate = p => p.x > 0f;
+		Frame(Finger(1, 200f, TouchPhase.Began));
+		Assert.Single(high.Touches);
 		Assert.Same(front, manager.GetLayer(new Vector2(600f, 300f)));
-		Assert.Same(back, manager.GetLayer(new Vector2(200f, 300f)));
-		back.IsEnabled = false;
-		Assert.Same(manager.groundLayer, manager.GetLayer(new Vector2(200f, 300f)));
+		Assert.Same(high, manager.GetLayer(new Vector2(200f, 300f)));
+		high.IsEnabled = false;
+		Assert.Same(low, manager.GetLayer(new Vector2(200f, 300f)));
 
 		frontCamera.depth = -1f;
 		manager.UpdateLayer(front, 0f, null);
-		Assert.Equal(new[] { manager.groundLayer, front, back }, manager.layers);
+		Assert.Equal(new[] { manager.groundLayer, front, low, high }, manager.layers);
 	}
 
 	[Fact]
@@ -165,6 +168,14 @@ public class PPInputManagerTests : IDisposable
 	{
 		Frame(Finger(1, 400f, TouchPhase.Began));
 		PPTouchInfo baseHandle = manager.groundLayer.Touches[0];
+		PPTouchInfo sole = baseHandle.RetainExclusive();
+		Assert.True(sole.IsExclusive);
+		Assert.Equal(PPTouchState.Began, sole.State);
+		Assert.Equal(PPTouchState.Canceled, baseHandle.State);
+		Assert.Null(baseHandle.RetainExclusive());
+		sole.Release();
+		Assert.Equal(PPTouchState.Began, baseHandle.State);
+
 		PPTouchInfo mine = baseHandle.Retain();
 		baseHandle.Release();
 		Assert.Equal(PPTouchState.Began, baseHandle.State);
