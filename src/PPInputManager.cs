@@ -21,6 +21,7 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 	private readonly List<PPInputLayer> _layers = new List<PPInputLayer>();
 	private readonly List<IPPInputPlugin> _plugins = new List<IPPInputPlugin>();
 	private readonly List<System.Action<PPInputManager>> _syncDelegates = new List<System.Action<PPInputManager>>();
+	private readonly PPTouchInfo _hover = PPTouchInfo.InitMouse(MOUSE_HOVER);
 
 	#region API
 
@@ -283,6 +284,9 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 
 		_showCursor = Cursor.visible;
 		Cursor.visible = _showCursor && _mode == PPInputMode.MouseAndKeyboard;
+
+		// Where the mouse starts is no move.
+		_hover.Data.ScreenPosition = Input.mousePosition;
 	}
 
 	protected override Helper AddHelper(GameObject obj)
@@ -320,6 +324,9 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 		// Touches are fed in from the last index down to the first.
 		for (int i = count - 1; i >= 0; i--)
 			SyncTouch(i);
+
+		if (Input.mousePresent)
+			SyncMouse();
 
 		// Only the topmost enabled layer that accepts cancels gets the Escape press; cancelDown is
 		// cleared after it takes it.
@@ -460,6 +467,48 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 					removeTouchQueue.Enqueue(f);
 				}
 				break;
+		}
+	}
+
+	private void SyncMouse()
+	{
+		Vector2 position = Input.mousePosition;
+		// The hover handle still holds where the mouse was at the last sync.
+		bool moved = position.x != _hover.Data.ScreenPosition.x || position.y != _hover.Data.ScreenPosition.y;
+		if (moved)
+			_mode = PPInputMode.MouseAndKeyboard;
+
+		// The left button works as a touch: placed like a touch that begins, then following the mouse
+		// while it is held.
+		PPTouchInfo click;
+		if (Input.GetMouseButtonDown(0))
+		{
+			AddTouch(PPTouchInfo.InitMouse(MOUSE_CLICK), position);
+			_mode = PPInputMode.MouseAndKeyboard;
+		}
+		else if (touches.TryGetValue(MOUSE_CLICK, out click))
+		{
+			click.Data.ScreenPosition = position;
+			click.Data.Position = click.Data.Layer.camera.ScreenToWorldPoint(position);
+			click.Data.State = moved ? PPTouchState.Moved : PPTouchState.Stationary;
+			if (Input.GetMouseButtonUp(0))
+			{
+				click.Data.State = PPTouchState.Ended;
+				if (click.Data.Cancellable != 0)
+					click.Data.CheckCancellable(click.Data.Position);
+				removeTouchQueue.Enqueue(click);
+			}
+		}
+
+		// The hover handle goes to the layer under the pointer, and the layer it left loses it.
+		_hover.Data.ScreenPosition = position;
+		if (_hover.Data.Layer != null)
+			_hover.Data.Layer.Hover = null;
+		PPInputLayer layer = GetLayer(position);
+		if (layer != null)
+		{
+			layer.SetHover(_hover);
+			_hover.Data.Position = layer.camera.ScreenToWorldPoint(position);
 		}
 	}
 

@@ -21,6 +21,7 @@ public class PPInputManagerTests : IDisposable
 	public void Dispose()
 	{
 		Host.TouchSupported = false;
+		Host.MousePresent = false;
 		Host.Quit();
 	}
 
@@ -161,6 +162,42 @@ public class PPInputManagerTests : IDisposable
 		Frame(Finger(3, 200f, TouchPhase.Began));
 		Assert.Empty(ground);
 		Assert.Empty(right.Touches);
+	}
+
+	[Fact]
+	public void Job4_TheLeftButtonIsATouchAndTheHoverFollowsThePointer()
+	{
+		PPInputLayer right = manager.CreateLayer();
+		right.AreaCheckDelegate = p => p.x > 0f;
+		Host.MousePresent = true;
+		manager.SetMode(PPInputMode.Touch);
+		Host.MousePosition = new Vector3(200f, 300f, 0f);
+		Frame();
+		Assert.Equal(PPInputMode.MouseAndKeyboard, manager.mode);
+		Assert.Null(right.Hover);
+		Assert.Equal(-10f / 3f, manager.groundLayer.Hover.Position.x, 4);
+
+		Host.MousePosition = new Vector3(600f, 300f, 0f);
+		Host.Keys.Add(KeyCode.Mouse0);
+		Frame();
+		Assert.Null(manager.groundLayer.Hover);
+		Assert.Equal(600f, right.Hover.ScreenPosition.x);
+		PPTouchInfo click = Assert.Single(right.Touches);
+		Assert.Equal(PPTouchState.Began, click.State);
+		Assert.Equal(10f / 3f, click.Origin.x, 4);
+		Frame();
+		Assert.Equal(PPTouchState.Stationary, click.State);
+
+		Host.MousePosition = new Vector3(640f, 300f, 0f);
+		Frame();
+		Assert.Equal(PPTouchState.Moved, click.State);
+		Assert.Equal(4f, click.Position.x, 4);
+		Host.Keys.Clear();
+		Frame();
+		Assert.Equal(PPTouchState.Ended, click.State);
+		Frame();
+		Assert.Empty(right.Touches);
+		Assert.Empty(manager.groundLayer.Touches);
 	}
 
 	[Fact]

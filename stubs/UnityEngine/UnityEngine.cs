@@ -186,7 +186,8 @@ namespace UnityEngine
 		None = 0,
 		Escape = 27,
 		Space = 32,
-		A = 97
+		A = 97,
+		Mouse0 = 323
 	}
 
 	/// <summary>
@@ -197,6 +198,10 @@ namespace UnityEngine
 		public static bool simulateMouseWithTouches = true;
 
 		public static bool touchSupported { get { return Host.TouchSupported; } }
+
+		public static bool mousePresent { get { return Host.MousePresent; } }
+
+		public static Vector3 mousePosition { get { return Host.MousePosition; } }
 
 		public static int touchCount { get { return Host.Touches.Count; } }
 
@@ -218,6 +223,17 @@ namespace UnityEngine
 		public static bool GetKeyUp(KeyCode key)
 		{
 			return !Host.keys.Contains(key) && Host.lastKeys.Contains(key);
+		}
+
+		// The host holds a mouse button as the key Mouse0 and those after it.
+		public static bool GetMouseButtonDown(int button)
+		{
+			return GetKeyDown(KeyCode.Mouse0 + button);
+		}
+
+		public static bool GetMouseButtonUp(int button)
+		{
+			return GetKeyUp(KeyCode.Mouse0 + button);
 		}
 	}
 
