@@ -285,7 +285,7 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 		_showCursor = Cursor.visible;
 		Cursor.visible = _showCursor && _mode == PPInputMode.MouseAndKeyboard;
 
-		// Where the mouse starts is no move.
+		// The pointer's place at start is not taken for a move at the first sync.
 		_hover.Data.ScreenPosition = Input.mousePosition;
 	}
 
