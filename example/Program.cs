@@ -35,9 +35,7 @@ public static class Program
 
 	private static void Frame(string what, params Touch[] touches)
 	{
-		Host.Touches.Clear();
-		Host.Touches.AddRange(touches);
-		Host.Frame();
+		Host.Frame(touches);
 		Console.WriteLine("frame " + Time.frameCount + ": " + what);
 		Print("board", board);
 		Print("dialog", dialog);

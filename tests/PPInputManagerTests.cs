@@ -25,13 +25,6 @@ public class PPInputManagerTests : IDisposable
 		Host.Quit();
 	}
 
-	private static void Frame(params Touch[] touches)
-	{
-		Host.Touches.Clear();
-		Host.Touches.AddRange(touches);
-		Host.Frame();
-	}
-
 	/// <summary>
 	/// A touch on the middle row of the 800 x 600 screen, where the main camera sees world x as
 	/// (x - 400) / 60.
@@ -44,16 +37,16 @@ public class PPInputManagerTests : IDisposable
 	private static void PressAndRelease(KeyCode key)
 	{
 		Host.Keys.Add(key);
-		Frame();
+		Host.Frame();
 		Host.Keys.Remove(key);
-		Frame();
+		Host.Frame();
 	}
 
 	private static void Tap(int id, float fromX, float toX)
 	{
-		Frame(Finger(id, fromX, TouchPhase.Began));
-		Frame(Finger(id, toX, TouchPhase.Ended));
-		Frame();
+		Host.Frame(Finger(id, fromX, TouchPhase.Began));
+		Host.Frame(Finger(id, toX, TouchPhase.Ended));
+		Host.Frame();
 	}
 
 	[Fact]
@@ -93,7 +86,7 @@ public class PPInputManagerTests : IDisposable
 		Assert.Equal(new[] { manager.groundLayer, low, high, front }, manager.layers);
 
 		front.AreaCheckDelegate = p => p.x > 0f;
-		Frame(Finger(1, 200f, TouchPhase.Began));
+		Host.Frame(Finger(1, 200f, TouchPhase.Began));
 		Assert.Single(high.Touches);
 		Assert.Same(front, manager.GetLayer(new Vector2(600f, 300f)));
 		Assert.Same(high, manager.GetLayer(new Vector2(200f, 300f)));
@@ -116,7 +109,7 @@ public class PPInputManagerTests : IDisposable
 		PPInputLayer layer = manager.CreateLayer();
 		layer.CancelCheckDelegate = p => true;
 		layer.ReceiveCancel = false;
-		Frame(Finger(1, 400f, TouchPhase.Began));
+		Host.Frame(Finger(1, 400f, TouchPhase.Began));
 		PPInputManager.ReleaseLayer(layer);
 		PPInputManager.ReleaseLayer(layer);
 		Assert.Equal(2, changes);
@@ -135,14 +128,14 @@ public class PPInputManagerTests : IDisposable
 		right.AreaCheckDelegate = p => p.x > 0f;
 		PPInputLayer.TouchesCollection ground = manager.groundLayer.Touches;
 
-		Frame(Finger(1, 600f, TouchPhase.Began), Finger(2, 200f, TouchPhase.Began));
+		Host.Frame(Finger(1, 600f, TouchPhase.Began), Finger(2, 200f, TouchPhase.Began));
 		PPTouchInfo touch = Assert.Single(right.Touches);
 		Assert.Equal(PPTouchState.Began, touch.State);
 		Assert.Equal(600f, touch.ScreenOrigin.x);
 		Assert.Equal(10f / 3f, touch.Origin.x, 4);
 		Assert.Single(ground);
 
-		Frame(Finger(1, 640f, TouchPhase.Moved), Finger(2, 200f, TouchPhase.Stationary));
+		Host.Frame(Finger(1, 640f, TouchPhase.Moved), Finger(2, 200f, TouchPhase.Stationary));
 		Assert.Equal(PPTouchState.Moved, touch.State);
 		Assert.Equal(640f, touch.ScreenPosition.x);
 		Assert.Equal(4f, touch.Position.x, 4);
@@ -150,16 +143,16 @@ public class PPInputManagerTests : IDisposable
 		Assert.Equal(PPTouchState.Stationary, ground[0].State);
 
 		// Finger 2 begins again while tracked, which cancels its old touch.
-		Frame(Finger(1, 640f, TouchPhase.Ended), Finger(2, 260f, TouchPhase.Began));
+		Host.Frame(Finger(1, 640f, TouchPhase.Ended), Finger(2, 260f, TouchPhase.Began));
 		Assert.Equal(PPTouchState.Ended, Assert.Single(right.Touches).State);
 		Assert.Equal(new[] { PPTouchState.Canceled, PPTouchState.Began }, new[] { ground[0].State, ground[1].State });
 
-		Frame(Finger(2, 260f, TouchPhase.Canceled));
+		Host.Frame(Finger(2, 260f, TouchPhase.Canceled));
 		Assert.Empty(right.Touches);
 		Assert.Equal(PPTouchState.Canceled, Assert.Single(ground).State);
 
 		manager.groundLayer.IsEnabled = false;
-		Frame(Finger(3, 200f, TouchPhase.Began));
+		Host.Frame(Finger(3, 200f, TouchPhase.Began));
 		Assert.Empty(ground);
 		Assert.Empty(right.Touches);
 	}
@@ -172,30 +165,30 @@ public class PPInputManagerTests : IDisposable
 		Host.MousePresent = true;
 		manager.SetMode(PPInputMode.Touch);
 		Host.MousePosition = new Vector3(200f, 300f, 0f);
-		Frame();
+		Host.Frame();
 		Assert.Equal(PPInputMode.MouseAndKeyboard, manager.mode);
 		Assert.Null(right.Hover);
 		Assert.Equal(-10f / 3f, manager.groundLayer.Hover.Position.x, 4);
 
 		Host.MousePosition = new Vector3(600f, 300f, 0f);
 		Host.Keys.Add(KeyCode.Mouse0);
-		Frame();
+		Host.Frame();
 		Assert.Null(manager.groundLayer.Hover);
 		Assert.Equal(600f, right.Hover.ScreenPosition.x);
 		PPTouchInfo click = Assert.Single(right.Touches);
 		Assert.Equal(PPTouchState.Began, click.State);
 		Assert.Equal(10f / 3f, click.Origin.x, 4);
-		Frame();
+		Host.Frame();
 		Assert.Equal(PPTouchState.Stationary, click.State);
 
 		Host.MousePosition = new Vector3(640f, 300f, 0f);
-		Frame();
+		Host.Frame();
 		Assert.Equal(PPTouchState.Moved, click.State);
 		Assert.Equal(4f, click.Position.x, 4);
 		Host.Keys.Clear();
-		Frame();
+		Host.Frame();
 		Assert.Equal(PPTouchState.Ended, click.State);
-		Frame();
+		Host.Frame();
 		Assert.Empty(right.Touches);
 		Assert.Empty(manager.groundLayer.Touches);
 	}
@@ -203,7 +196,7 @@ public class PPInputManagerTests : IDisposable
 	[Fact]
 	public void Job5_HandlesShareATouchUntilTheLastRelease()
 	{
-		Frame(Finger(1, 400f, TouchPhase.Began));
+		Host.Frame(Finger(1, 400f, TouchPhase.Began));
 		PPTouchInfo baseHandle = manager.groundLayer.Touches[0];
 		PPTouchInfo sole = baseHandle.RetainExclusive();
 		Assert.True(sole.IsExclusive);
@@ -224,8 +217,8 @@ public class PPInputManagerTests : IDisposable
 		Assert.Equal(PPTouchState.Began, mine.State);
 
 		// The manager lets its base handle go; this one still holds the data.
-		Frame(Finger(1, 400f, TouchPhase.Ended));
-		Frame();
+		Host.Frame(Finger(1, 400f, TouchPhase.Ended));
+		Host.Frame();
 		Assert.Empty(manager.groundLayer.Touches);
 		Assert.Equal(PPTouchState.Ended, mine.State);
 		mine.Cancel();
@@ -233,7 +226,7 @@ public class PPInputManagerTests : IDisposable
 		mine.Release();
 
 		// The released handle is pooled and comes back as the next touch's base handle.
-		Frame(Finger(2, 400f, TouchPhase.Began));
+		Host.Frame(Finger(2, 400f, TouchPhase.Began));
 		Assert.Same(mine, manager.groundLayer.Touches[0]);
 		Assert.Equal(PPTouchState.Began, mine.State);
 		Assert.False(mine.IsRetainedExclusive);
@@ -249,7 +242,7 @@ public class PPInputManagerTests : IDisposable
 		PressAndRelease(KeyCode.Escape);
 		Assert.True(dialog.Canceled);
 		Assert.False(manager.groundLayer.Canceled);
-		Frame();
+		Host.Frame();
 		Assert.False(dialog.Canceled);
 
 		dialog.ReceiveCancel = false;
@@ -258,10 +251,10 @@ public class PPInputManagerTests : IDisposable
 		Assert.True(manager.groundLayer.Canceled);
 		dialog.ReceiveCancel = true;
 
-		Frame(Finger(1, 200f, TouchPhase.Began));
-		Frame(Finger(1, 200f, TouchPhase.Ended));
+		Host.Frame(Finger(1, 200f, TouchPhase.Began));
+		Host.Frame(Finger(1, 200f, TouchPhase.Ended));
 		Assert.False(dialog.Canceled);
-		Frame();
+		Host.Frame();
 		Assert.True(dialog.Canceled);
 
 		Tap(1, 200f, 600f);
@@ -269,19 +262,19 @@ public class PPInputManagerTests : IDisposable
 		Tap(1, 600f, 200f);
 		Assert.False(dialog.Canceled);
 
-		Frame(Finger(1, 200f, TouchPhase.Began));
+		Host.Frame(Finger(1, 200f, TouchPhase.Began));
 		dialog.Touches[0].Cancel();
-		Frame(Finger(1, 200f, TouchPhase.Ended));
-		Frame();
+		Host.Frame(Finger(1, 200f, TouchPhase.Ended));
+		Host.Frame();
 		Assert.False(dialog.Canceled);
 
-		Frame(Finger(1, 200f, TouchPhase.Began));
+		Host.Frame(Finger(1, 200f, TouchPhase.Began));
 		PPTouchInfo held = dialog.Touches[0].Retain();
 		held.UpgradeToExclusive();
-		Frame(Finger(1, 200f, TouchPhase.Ended));
-		Frame();
+		Host.Frame(Finger(1, 200f, TouchPhase.Ended));
+		Host.Frame();
 		held.Release();
-		Frame();
+		Host.Frame();
 		Assert.False(dialog.Canceled);
 	}
 
@@ -294,7 +287,7 @@ public class PPInputManagerTests : IDisposable
 		manager.SetMode(PPInputMode.Touch);
 
 		Host.Keys.Add(KeyCode.A);
-		Frame();
+		Host.Frame();
 		Assert.False(manager.GetKeyDown(KeyCode.A, manager.groundLayer));
 		Assert.Equal(PPInputMode.MouseAndKeyboard, manager.mode);
 		Assert.True(manager.GetKeyDown(KeyCode.A, popup));
@@ -303,7 +296,7 @@ public class PPInputManagerTests : IDisposable
 
 		blocks = false;
 		Host.Keys.Clear();
-		Frame();
+		Host.Frame();
 		Assert.False(manager.GetKey(KeyCode.A, popup));
 		Assert.True(manager.GetKeyUp(KeyCode.A, manager.groundLayer));
 		Assert.False(manager.GetKeyDown(KeyCode.A, popup));
@@ -316,9 +309,9 @@ public class PPInputManagerTests : IDisposable
 		manager.modeChanged += (m, oldMode, newMode) => calls.Add(oldMode + ">" + newMode);
 		manager.RegisterSync(m => calls.Add("sync"));
 
-		Frame();
-		Frame(Finger(1, 400f, TouchPhase.Began));
-		Frame();
+		Host.Frame();
+		Host.Frame(Finger(1, 400f, TouchPhase.Began));
+		Host.Frame();
 		Assert.Equal(new[] { "sync", "Unknown>MouseAndKeyboard", "sync", "MouseAndKeyboard>Touch", "sync" }, calls);
 		Assert.False(Cursor.visible);
 
@@ -326,7 +319,7 @@ public class PPInputManagerTests : IDisposable
 		manager.showCursor = true;
 		Assert.False(Cursor.visible);
 		manager.SetMode(PPInputMode.MouseAndKeyboard);
-		Frame();
+		Host.Frame();
 		Assert.True(Cursor.visible);
 		manager.showCursor = false;
 		Assert.False(Cursor.visible);
@@ -340,8 +333,8 @@ public class PPInputManagerTests : IDisposable
 		Guid pad = Guid.NewGuid();
 		manager.SetHardwareGuid(pad);
 		Assert.Empty(seen);
-		Frame();
-		Frame();
+		Host.Frame();
+		Host.Frame();
 		Assert.Equal(new[] { pad }, seen);
 
 		manager.ForceHardwareChanged();
@@ -371,11 +364,11 @@ public class PPInputManagerTests : IDisposable
 		manager.RegisterSync(sync);
 
 		Host.Keys.Add(KeyCode.Escape);
-		Frame(Finger(1, 400f, TouchPhase.Began));
+		Host.Frame(Finger(1, 400f, TouchPhase.Began));
 		Host.Keys.Clear();
-		Frame();
+		Host.Frame();
 		manager.UnregisterSync(sync);
-		Frame();
+		Host.Frame();
 		Assert.Equal(new[] { 1, 1, 1 }, plugin.Touches);
 		Assert.Equal(new[] { false, true }, canceled);
 	}
