@@ -209,12 +209,11 @@ public class PPInputManager : GlobalSingleton2<PPInputManager, PPInputManager.He
 
 	public bool CheckAcceptsKeyboardInput(PPInputLayer layer)
 	{
-		List<PPInputLayer> layers = _layers;
 		// Walks down from the top and stops at the first layer that blocks input, so only the
 		// layers above that point, including the blocker, accept keys.
-		for (int i = layers.Count - 1; i >= 0; i--)
+		for (int i = _layers.Count - 1; i >= 0; i--)
 		{
-			PPInputLayer l = layers[i];
+			PPInputLayer l = _layers[i];
 
 			if (layer == l)
 				return true;
